@@ -1,7 +1,8 @@
 /* Stand-in for the sensor vendor's SMS_API.dll and the X-ray sensors attached to it, with only the
    four calls that the programs make. The attached sensors come from SMS_API_SENSORS: a
    comma-separated list of PID:TYPE:LOT:FIRMWARE entries in hex (e.g. 2000:1A:02F3:05); an entry
-   that ends in '!' is a sensor whose pipe can't be opened. Unset or empty means no sensor. */
+   that ends in '!' is a sensor whose pipe can't be opened: USB_OpenPipe returns null for it.
+   Unset or empty means no sensor. */
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -74,8 +75,10 @@ void *USB_OpenDevice(uint16_t productId)
 void *USB_OpenPipe(void *device)
 {
     int i = opened(device);
-    if (i < 0 || sensors[i].broken)
+    if (i < 0)
         return INVALID_HANDLE;
+    if (sensors[i].broken)
+        return NULL;
     sensors[i].piped = 1;
     return (void *)(intptr_t)(0x100 + i);
 }

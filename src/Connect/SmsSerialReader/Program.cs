@@ -74,7 +74,7 @@ internal static class Program
             }
 
             var pipeHandle = USB_OpenPipe(deviceHandle);
-            if (pipeHandle == new IntPtr(-1))
+            if (pipeHandle == IntPtr.Zero || pipeHandle == new IntPtr(-1))
             {
                 return Fail("USB_OpenPipe failed.");
             }

@@ -104,7 +104,7 @@ namespace Apex.Pro.SmsSerialReader
                     if (!scanAll && s < slot)
                         continue;
 
-                    if (USB_OpenPipe(dev) == new IntPtr(-1))
+                    if (Bad(USB_OpenPipe(dev)))
                     {
                         // In scan mode one unreadable sensor is skipped so the others can still be
                         // reported.
